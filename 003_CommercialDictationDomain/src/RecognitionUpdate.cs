@@ -1,0 +1,6 @@
+namespace CommercialDictation.Domain;
+
+/// <summary>
+/// One recognition result; IsFinal separates a settled result from one that may still change.
+/// </summary>
+public sealed record RecognitionUpdate(string Text, bool IsFinal);
