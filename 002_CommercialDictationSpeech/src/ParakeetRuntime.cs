@@ -53,7 +53,7 @@ public sealed partial class ParakeetRuntime(SpeechModel model, string voiceActiv
         _model.IsInstalled && File.Exists(_vadModel),
         16_000,
         true,
-        VocabularySupport.ExperimentalHints);
+        VocabularySupport.HotwordBias);
 
     public Task LoadAsync(IProgress<EngineLoadProgress>? progress, CancellationToken cancellationToken) => Task.Run(async () =>
     {

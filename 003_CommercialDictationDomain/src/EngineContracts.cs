@@ -18,7 +18,7 @@ public interface IAudioCapture : IAsyncDisposable
 public interface ILocalSpeechRuntime : IAsyncDisposable
 {
     SpeechEngineInfo Info { get; }
-    Task LoadAsync(IProgress<EngineLoadProgress> progress, CancellationToken cancellationToken);
+    Task LoadAsync(IProgress<EngineLoadProgress>? progress = null, CancellationToken cancellationToken = default);
     Task WarmUpAsync(CancellationToken cancellationToken);
     Task UnloadAsync(CancellationToken cancellationToken);
     /// <summary>Creates a decoder for one dictation.</summary>

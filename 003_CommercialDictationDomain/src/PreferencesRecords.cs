@@ -6,7 +6,7 @@ namespace CommercialDictation.Domain;
 /// altering the one in use, which keeps the versions easy to compare.
 /// </summary>
 public sealed record Preferences(
-    string Shortcut = DefaultShortcut,
+    string Shortcut = Preferences.DefaultShortcut,
     MouseTrigger MouseButton = MouseTrigger.None,
     ButtonMode ButtonMode = ButtonMode.Toggle,
     bool VoiceCommands = true,
@@ -37,7 +37,7 @@ public sealed record Preferences(
     bool TidyCapitals = true,
     bool SelfCorrections = true,
     bool LiveWords = true,
-    string InsertAgainShortcut = DefaultInsertAgainShortcut)
+    string InsertAgainShortcut = Preferences.DefaultInsertAgainShortcut)
 {
     // The shortcut used before any other is chosen.
     public const string DefaultShortcut = "Ctrl+Alt+Space";

@@ -209,9 +209,9 @@ public static partial class TermExtractor
                     // A lone sentence-initial word survives only if it shows up capitalised
                     // mid-sentence elsewhere, or if its shape (inner capital or digit) marks it.
                     if (i == 0 && run.Count == 1 && !subsequent.Contains(run[0]) && !HasInnerCapitalOrDigit(run[0])) run.Clear();
-                    // A single-word run containing a digit, such as "Boeing737", is a Model;
+                    // A single-word run containing a digit, such as "Boeing737", is a Term;
                     // anything else, including multi-word runs, is a Name.
-                    if (run.Count > 0) add(string.Join(' ', run), run.Count == 1 && run[0].Any(char.IsDigit) ? TermKind.Model : TermKind.Name);
+                    if (run.Count > 0) add(string.Join(' ', run), run.Count == 1 && run[0].Any(char.IsDigit) ? TermKind.Term : TermKind.Name);
                     // Jumping to j skips the whole run, including words that were dropped from its
                     // front.
                     i = j;
