@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using CommercialDictation.Speech;
+using Velopack;
 
 namespace CommercialDictation.Windows;
 
@@ -23,6 +24,9 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
+        // An installed copy is started by the updater with its own arguments first; this answers
+        // them, and exits when that is all the start was for.
+        VelopackApp.Build().Run();
         base.OnStartup(e);
         DispatcherUnhandledException += (_, args) =>
         {

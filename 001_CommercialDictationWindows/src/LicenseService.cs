@@ -55,7 +55,7 @@ public sealed class LicenseService
             throw new LicenseException(LicenseProblem.Offline,
                 "Subscriptions are not connected in this development build yet.");
         if (string.IsNullOrWhiteSpace(key))
-            throw new LicenseException(LicenseProblem.NotPurchased,
+            throw new LicenseException(LicenseProblem.InvalidKey,
                 "Paste your license key from your Polar purchase page (Access purchase in your receipt email).");
 
         LicenseCheck check = await _polar.ActivateAsync(key.Trim(), DeviceLabel(), cancellationToken).ConfigureAwait(true);
@@ -84,12 +84,12 @@ public sealed class LicenseService
                                               .ConfigureAwait(true);
             _record = Save(EntitlementPolicy.Apply(_record, check, _clock()));
         }
-        catch (LicenseException ex) when (ex.Problem is LicenseProblem.Offline or LicenseProblem.Throttled)
+        catch (LicenseException ex) when (ex.Problem is LicenseProblem.Offline or LicenseProblem.ServiceError)
         {
             // Keeps the saved grant; retry next launch.
             return;
         }
-        catch (LicenseException ex) when (ex.Problem == LicenseProblem.NotPurchased)
+        catch (LicenseException ex) when (ex.Problem == LicenseProblem.InvalidKey)
         {
             // The key was removed from Polar server-side.
             _record = Save(_record with { LastStatus = "removed", ActivationId = null });

@@ -13,6 +13,27 @@ public sealed class LocalProfileStore
 
     public string FilePath { get; }
 
+    /// <summary>
+    /// The saved profile, or null when there is none. A file that can't be read or decrypted, or
+    /// whose preferences are invalid, is logged and read as none.
+    /// </summary>
+    public LocalProfile? Load()
+    {
+        try
+        {
+            if (!File.Exists(FilePath)) return null;
+            byte[] plain = UserDataProtection.Unprotect(File.ReadAllBytes(FilePath));
+            try { return Personalization.Import(Encoding.UTF8.GetString(plain)); }
+            finally { CryptographicOperations.ZeroMemory(plain); }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+                                      or CryptographicException or ArgumentException)
+        {
+            ErrorLog.Write(ex, "profile");
+            return null;
+        }
+    }
+
     public void Save(LocalProfile profile)
     {
         byte[] plain = Encoding.UTF8.GetBytes(Personalization.Export(profile));
