@@ -12,10 +12,15 @@ public sealed class SpeechModelFolder : IDisposable
     {
         Store = new SpeechModelStore(Directory.CreateTempSubdirectory("models").FullName);
         Model = Store.Get(SpeechModelStore.EnglishId);
-        Directory.CreateDirectory(Model.Directory);
-        if (!withFiles) return;
-        foreach (var file in SpeechModel.RequiredFiles) File.WriteAllBytes(Path.Combine(Model.Directory, file), []);
-        File.WriteAllBytes(Store.VoiceActivityModel, []);
+        if (withFiles) Install(Store);
+    }
+
+    public static void Install(SpeechModelStore store)
+    {
+        var model = store.Get(SpeechModelStore.EnglishId);
+        Directory.CreateDirectory(model.Directory);
+        foreach (var file in SpeechModel.RequiredFiles) File.WriteAllBytes(Path.Combine(model.Directory, file), []);
+        File.WriteAllBytes(store.VoiceActivityModel, []);
     }
 
     public SpeechModelStore Store { get; }

@@ -101,9 +101,9 @@ public class SpeechRuleTests
         try
         {
             Assert.Equal(beside, SpeechModelStore.Locate().Root);
-            Install(SpeechModelStore.ForCurrentUser());
+            SpeechModelFolder.Install(SpeechModelStore.ForCurrentUser());
             Assert.Equal(SpeechModelStore.ForCurrentUser().Root, SpeechModelStore.Locate().Root);
-            Install(new SpeechModelStore(beside));
+            SpeechModelFolder.Install(new SpeechModelStore(beside));
             Assert.Equal(beside, SpeechModelStore.Locate().Root);
         }
         finally
@@ -112,14 +112,6 @@ public class SpeechRuleTests
             Directory.Delete(home, recursive: true);
             if (Directory.Exists(beside)) Directory.Delete(beside, recursive: true);
         }
-    }
-
-    private static void Install(SpeechModelStore store)
-    {
-        var model = store.Get(SpeechModelStore.EnglishId);
-        Directory.CreateDirectory(model.Directory);
-        foreach (var file in SpeechModel.RequiredFiles) File.WriteAllBytes(Path.Combine(model.Directory, file), []);
-        File.WriteAllBytes(store.VoiceActivityModel, []);
     }
 
     private static float[] Tone(int length) => Enumerable.Range(0, length).Select(i => i % 2 == 0 ? 0.5f : -0.5f).ToArray();
