@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         host.Profile = _profile;
         VersionItem.Header = "Version " + AppUpdates.CurrentVersion;
         // Snapshots come from any thread; the interface follows them on its own.
-        host.Session.Changed += snapshot => Dispatcher.BeginInvoke(() => Show(snapshot));
+        host.Session.Changed += snapshot => Dispatcher.BeginInvoke(() => ShowSnapshot(snapshot));
         license.Changed += ShowLicense;
         ShowLicense();
         Loaded += Opened;
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Show(DictationSnapshot snapshot)
+    private void ShowSnapshot(DictationSnapshot snapshot)
     {
         // A snapshot that arrives after a newer one is already out of date.
         if (snapshot.Revision <= _shownRevision)
