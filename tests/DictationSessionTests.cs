@@ -20,7 +20,7 @@ public sealed class DictationSessionTests : IDisposable
         var preferences = new Preferences();
         return new DictationSession(new ParakeetRuntime(folder.Model, folder.Store.VoiceActivityModel), _microphone, _review,
             () => EntitlementPolicy.Evaluate(record, DateTimeOffset.UtcNow).Status.CanStartDictation,
-            text => DictationFormatter.Format(text, [], preferences).Text);
+            text => DictationFormatter.Format(text, [], preferences, Capitalization.IsEverydayWord).Text);
     }
 
     private async Task RecordAsync(DictationSession session, Action? whileRecording = null)

@@ -19,7 +19,8 @@ public sealed class DictationHost : IAsyncDisposable
         // The formatter reads the profile on each call, so a changed vocabulary or preference
         // applies to the next recording.
         Session = new DictationSession(_runtime, _capture, Review, mayBegin,
-            text => DictationFormatter.Format(text, _profile.Vocabulary, _profile.Preferences).Text);
+            text => DictationFormatter.Format(text, _profile.Vocabulary, _profile.Preferences,
+                Capitalization.IsEverydayWord).Text);
     }
 
     public DictationSession Session { get; }
