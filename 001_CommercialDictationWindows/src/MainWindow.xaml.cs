@@ -13,7 +13,6 @@ public partial class MainWindow : Window
     private readonly LocalProfileStore _profiles;
     private readonly DictationHost _host;
     private readonly LicenseService _license;
-    private LocalProfile _profile;
     private long _shownRevision = -1;
     // Set while the text box is filled from the session, so only the person's typing counts as an edit.
     private bool _showing;
@@ -25,8 +24,12 @@ public partial class MainWindow : Window
         _profiles = profiles;
         _host = host;
         _license = license;
-        _profile = profiles.Load() ?? new LocalProfile(new Preferences(), null, []);
-        host.Profile = _profile;
+        // Without a saved profile the host keeps its defaults.
+        if (profiles.Load() is { } saved)
+        {
+            host.Profile = saved;
+        }
+
         VersionItem.Header = "Version " + AppUpdates.CurrentVersion;
         // Snapshots come from any thread; the interface follows them on its own.
         host.Session.Changed += snapshot => Dispatcher.BeginInvoke(() => ShowSnapshot(snapshot));
@@ -35,7 +38,7 @@ public partial class MainWindow : Window
         Loaded += Opened;
     }
 
-    public bool ShouldStartMinimized => _profile.Preferences.StartMinimized;
+    public bool ShouldStartMinimized => _host.Profile.Preferences.StartMinimized;
 
     /// <summary>Brings the window forward when the program is launched a second time.</summary>
     public void ShowFromLaunch()
@@ -51,7 +54,7 @@ public partial class MainWindow : Window
 
     private async void Opened(object sender, RoutedEventArgs e)
     {
-        if (!_profile.Preferences.OnboardingCompleted)
+        if (!_host.Profile.Preferences.OnboardingCompleted)
         {
             Welcome();
         }
@@ -66,7 +69,7 @@ public partial class MainWindow : Window
 
     private void Welcome()
     {
-        var welcome = new WelcomeWindow(_profile.Preferences, _host.Microphones, _profile.Microphone) { Owner = this };
+        var welcome = new WelcomeWindow(_host.Profile.Preferences, _host.Microphones, _host.Profile.Microphone) { Owner = this };
         welcome.ShowDialog();
         // Skipping leaves the profile as it was, so the welcome comes again next time.
         if (!welcome.Finished)
@@ -74,15 +77,14 @@ public partial class MainWindow : Window
             return;
         }
 
-        var preferences = _profile.Preferences with
+        var preferences = _host.Profile.Preferences with
         {
             MouseButton = welcome.MouseButton,
             ButtonMode = welcome.ButtonMode,
             OnboardingCompleted = true,
         };
-        _profile = _profile with { Preferences = preferences, Microphone = welcome.Microphone };
-        _host.Profile = _profile;
-        _profiles.Save(_profile);
+        _host.Profile = _host.Profile with { Preferences = preferences, Microphone = welcome.Microphone };
+        _profiles.Save(_host.Profile);
     }
 
     private async void ToggleRecording(object sender, RoutedEventArgs e)
