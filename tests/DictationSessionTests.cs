@@ -10,7 +10,7 @@ public sealed class DictationSessionTests : IDisposable
 {
     private static readonly RecognitionContext English = new("en", []);
     private readonly SpeechModelFolder _folder = new();
-    private readonly WavFileCapture _microphone = new(SpeechModelFolder.Dictation);
+    private WavFileCapture _microphone = new(SpeechModelFolder.Dictation);
     private readonly ReviewDocument _review = new();
 
     private DictationSession Session(int trialDaysAgo = 1, SpeechModelFolder? folder = null)
@@ -81,6 +81,42 @@ public sealed class DictationSessionTests : IDisposable
         Assert.StartsWith("Typed again. ", _review.Text);
         Assert.Contains("25 boxes", _review.Text);
         Assert.Null(session.PendingTranscript);
+    }
+
+    [Fact]
+    public async Task DisablingEndsARecordingThatStartedWhileItWaited()
+    {
+        await using var session = Session();
+        await session.PrepareAsync();
+        await session.StartAsync(_microphone.Devices[0].Id, English);
+        await _microphone.Played;
+        List<DictationSnapshot> snapshots = [];
+        session.Changed += snapshot => { lock (snapshots) snapshots.Add(snapshot); };
+
+        // The stop holds the gate; the start queued behind the disable's cancel runs before its unload.
+        var stopping = session.StopAsync();
+        var disabling = session.DisableAsync();
+        await Task.WhenAll(stopping, disabling, session.StartAsync(_microphone.Devices[0].Id, English));
+
+        Assert.Contains(snapshots, snapshot => snapshot.State == DictationState.Starting);
+        Assert.Equal(DictationState.Disabled, session.Snapshot.State);
+        // The second recording's pump was cancelled before the model went, not left running.
+        Assert.Equal(SessionFault.Cancelled, snapshots.Last(snapshot => snapshot.State != DictationState.Disabled).Fault);
+    }
+
+    [Fact]
+    public async Task AMicrophoneThatFailsToStartFaultsTheSession()
+    {
+        var notAudio = Path.Combine(_folder.Store.Root, "not-audio.wav");
+        File.WriteAllText(notAudio, "not a recording");
+        _microphone = new WavFileCapture(notAudio);
+        await using var session = Session();
+        await session.PrepareAsync();
+
+        await session.StartAsync(notAudio, English);
+
+        Assert.Equal(DictationState.Faulted, session.Snapshot.State);
+        Assert.Equal(SessionFault.CaptureFailed, session.Snapshot.Fault);
     }
 
     [Fact]

@@ -116,6 +116,8 @@ public class DomainModelTests
         Assert.Equal(4, lines.LineCount);
         Assert.Equal(["a b"], lines.Wrap("a b"));
         Assert.Equal(4, lines.LineCount);
+        Assert.Equal(["five six", "seven"], lines.Wrap("one two three four five six seven"));
+        Assert.Equal(4, lines.LineCount);
         Assert.Empty(lines.Wrap(" "));
         Assert.Equal(0, lines.LineCount);
     }

@@ -14,6 +14,7 @@ public class TextRuleTests
 
         Assert.Equal("Dear Anna,\n\nThe meeting is on Wednesday at 4:20 p.m. We need 25 chairs.\n\nKind regards,\nTom", formatted.Text);
         Assert.Contains("Tuesday", formatted.WithoutCorrections);
+        Assert.StartsWith("Dear Anna,", formatted.WithoutCorrections);
         Assert.Equal(1, formatted.MidSentenceFixes);
         Assert.Equal(1, formatted.CorrectionsApplied);
     }
@@ -74,6 +75,7 @@ public class TextRuleTests
     {
         Assert.Equal("Is it done? Yes, it is.", SpokenPunctuation.Apply("Is it done question mark yes comma it is period"));
         Assert.Equal("Wow! Great", SpokenPunctuation.Apply("Wow exclamation point great"));
+        Assert.Equal("It is done.\n\nNext one.", SpokenPunctuation.Apply("It is done period\n\nNext one period"));
     }
 
     [Fact]
@@ -91,6 +93,7 @@ public class TextRuleTests
 
         Assert.Equal("Hello,\n\nThe end.", SpokenCommands.Apply("Hello, new paragraph the end.", []));
         Assert.Equal("Send it to 1 Main Street today.", SpokenCommands.Apply("Send it to my address today.", phrases));
+        Assert.Equal("Send it to 1 Main Street, please.", SpokenCommands.Apply("Send it to my address, please.", phrases));
         Assert.Equal("Write new line here.", SpokenCommands.Apply("Write literally new line here.", []));
         Assert.Equal("Hello, new paragraph the end.", SpokenCommands.Apply("Hello, new paragraph the end.", [], commands: false));
         Assert.Equal("Send it to 1 Main Street today.", SpokenCommands.Apply("Send it to my address today.", phrases, commands: false));
@@ -114,6 +117,8 @@ public class TextRuleTests
         Assert.Equal("Call 5551 at 4:20 on April 5, 2024 about 50% of 12,500 in 1984.",
             NumberFormatting.Apply("Call five five five one at four twenty on april five twenty twenty four about fifty percent of twelve thousand five hundred in nineteen eighty four."));
         Assert.Equal("We may march on the 21st.", NumberFormatting.Apply("We may march on the twenty first."));
+        Assert.Equal("We met at 11:30 and paid 1020, then 124.",
+            NumberFormatting.Apply("We met at eleven thirty and paid one thousand and twenty, then one hundred and twenty-four."));
     }
 
     [Fact]
@@ -138,5 +143,6 @@ public class TextRuleTests
     {
         Assert.Equal("so the plan, works.", TranscriptionCleanupHelper.Clean("um so the  plan , works."));
         Assert.Equal("", TranscriptionCleanupHelper.Clean("   "));
+        Assert.Equal("I was... thinking", TranscriptionCleanupHelper.Clean("I was ... thinking"));
     }
 }

@@ -120,13 +120,13 @@ public sealed class WaveInCapture : IAudioCapture, IAsyncDisposable
                 BlockAlign = 2,
                 BitsPerSample = 16
             };
-            // The auto-reset event is passed as the callback target, so the driver signals it each
-            // time a buffer fills, and CaptureLoop waits on it.
-            Check(waveInOpen(out _device, selectedDevice, ref format, _signal.SafeWaitHandle.DangerousGetHandle(),
-                0, CallbackEvent), "The microphone could not be opened.");
-
             try
             {
+                // The auto-reset event is passed as the callback target, so the driver signals it
+                // each time a buffer fills, and CaptureLoop waits on it.
+                Check(waveInOpen(out _device, selectedDevice, ref format, _signal.SafeWaitHandle.DangerousGetHandle(),
+                    0, CallbackEvent), "The microphone could not be opened.");
+
                 // 16000 samples/s × 2 bytes × 50 ms / 1000 = 1600 bytes per buffer; eight buffers
                 // queue 400 ms of audio.
                 _bufferBytes = 16000 * 2 * BufferMilliseconds / 1000;
@@ -154,9 +154,10 @@ public sealed class WaveInCapture : IAudioCapture, IAsyncDisposable
             }
             catch
             {
-                // If any step after the open fails, everything allocated so far is released and
-                // the device closed, leaving _device at 0 so a later start is allowed.
-                CloseDevice();
+                // If any step fails, everything allocated so far is released and the device closed,
+                // leaving _device at 0 so a later start is allowed. A capture thread already
+                // waiting is stopped and joined first, so no memory it reads is freed under it.
+                if (_thread?.IsAlive == true) StopCore(); else CloseDevice();
                 throw;
             }
         }
@@ -231,6 +232,7 @@ public sealed class WaveInCapture : IAudioCapture, IAsyncDisposable
         // Stall timer: if no buffer has delivered at least one sample for more than 3000 ms while
         // not stopping, the loop exits and the capture fails with an IOException.
         var lastProgress = Environment.TickCount64;
+        var oldest = 0;
         try
         {
             do
@@ -238,14 +240,20 @@ public sealed class WaveInCapture : IAudioCapture, IAsyncDisposable
                 // The 250 ms timeout makes the loop re-check the stop flags and the stall timer
                 // even when the driver signals nothing, so a silent device is still noticed.
                 _signal!.WaitOne(250);
-                for (var i = 0; i < BufferCount; i++)
+                // Buffers fill in the order they were queued, so the scan starts at the oldest and
+                // stops at the first still filling; frames and requeues then keep that order
+                // across the wrap from the last buffer to the first.
+                for (var n = 0; n < BufferCount; n++)
                 {
+                    var i = (oldest + n) % BufferCount;
                     var header = Header(i);
                     var wave = Marshal.PtrToStructure<WaveHeader>(header);
                     if ((wave.Flags & HeaderDone) == 0)
                     {
-                        continue;
+                        break;
                     }
+
+                    oldest = (i + 1) % BufferCount;
 
                     if (wave.BytesRecorded >= 2)
                     {

@@ -269,6 +269,14 @@ public partial class WelcomeWindow : Window
             return;
         }
 
+        // Another start that finished while this one awaited keeps the test, and this capture is
+        // closed rather than left open unowned.
+        if (_test is not null)
+        {
+            await capture.DisposeAsync();
+            return;
+        }
+
         _test = capture;
         // Levels arrive off the UI thread and are marshalled back before touching controls.
         capture.LevelChanged += level => Dispatcher.BeginInvoke(() => ShowLevel(level));

@@ -26,6 +26,8 @@ public static class WindowChrome
     /// </summary>
     private const int CaptionColor = 35;
     private const int TextColor = 36;
+    /// <summary>DWMWA_COLOR_DEFAULT: hands a caption or text colour back to the system.</summary>
+    private const int SystemColor = unchecked((int)0xFFFFFFFF);
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint window, int attribute, ref int value, int size);
@@ -53,9 +55,19 @@ public static class WindowChrome
     public static void Apply(Window window)
     {
         var handle = new WindowInteropHelper(window).Handle;
-        // With no handle there is nothing to paint; in High Contrast the system colours must win.
-        if (handle == nint.Zero || SystemParameters.HighContrast)
+        // With no handle there is nothing to paint.
+        if (handle == nint.Zero)
         {
+            return;
+        }
+
+        // In High Contrast the system colours must win, also over colours set before it came on.
+        if (SystemParameters.HighContrast)
+        {
+            int light = 0, system = SystemColor;
+            DwmSetWindowAttribute(handle, UseImmersiveDarkMode, ref light, sizeof(int));
+            DwmSetWindowAttribute(handle, CaptionColor, ref system, sizeof(int));
+            DwmSetWindowAttribute(handle, TextColor, ref system, sizeof(int));
             return;
         }
 

@@ -130,8 +130,8 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
         var piece = ++_piecesQueued;
         var heard = _segmenter.SpeechInLastPiece >= LeastSpeechSeconds ? PieceHeard.Speech
             : _speechHeard ? PieceHeard.Nothing
-            : Loudest(segment) < NearSilence ? PieceHeard.Doubtful
-            : PieceHeard.Speech;
+            : Loudest(segment) < NearSilence ? PieceHeard.Nothing
+            : PieceHeard.Doubtful;
         _speechHeard |= _segmenter.SpeechInLastPiece >= LeastSpeechSeconds;
 
         if (_live && !_finished)

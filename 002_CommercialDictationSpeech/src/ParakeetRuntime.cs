@@ -144,7 +144,14 @@ public sealed partial class ParakeetRuntime(SpeechModel model, string voiceActiv
         // Terms are sanitized and deduplicated before use. A hint that sanitizes to empty is
         // dropped, and if no term remains, no vocabulary decoder is loaded at all.
         var terms = context.Hints.Select(h => h.PreferredSpelling).Select(Sanitize).Where(t => t.Length > 0).Distinct().ToArray();
-        if (terms.Length > 0) await EnsureVocabularyDecoderAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
+        if (terms.Length > 0)
+        {
+            var load = EnsureVocabularyDecoderAsync();
+            // A failed load is dropped, so the next dictation with terms tries again, and this one
+            // falls back to greedy decoding below.
+            try { await load.WaitAsync(cancellationToken).ConfigureAwait(false); }
+            catch (Exception) when (load.IsFaulted) { lock (_loadGate) if (_biasedLoad == load) _biasedLoad = null; }
+        }
         var biased = _biased;
         var handle = _biasedHandle;
         // The score is clamped to the range 0.5 to 5.0 and formatted with invariant culture, so

@@ -99,6 +99,8 @@ namespace CommercialDictation.Speech
             if (_chunkLength > 0) Emit(_chunkLength, emit);
             _speechSeen = false;
             _silenceRun = 0;
+            // The next audio opens a new dictation, with no pause carried over from this one.
+            (_trailingFromCut, _leadingSilence, _leadingDone) = (0, 0, false);
         }
 
         private void ProcessWindow(Action<float[]> emit)

@@ -78,9 +78,23 @@ public static class DictationFormatter
             }
         }
 
-        // With no self-corrections, both layouts come from the same shaped text and Shape is not
-        // run twice.
-        var revised = corrections > 0 ? Shape(withResolved, entries, options) : sentences;
+        // With no self-corrections, both layouts come from the same refined text and Shape is not
+        // run twice; otherwise the comparison gets the same near-miss and auto corrections, so the
+        // two differ only by the self-corrections.
+        var revised = refined;
+        if (corrections > 0)
+        {
+            revised = SoundsLikeWords.Apply(Shape(withResolved, entries, options), savedWords.Select(Capitalization.SavedForm),
+                isKnownWord, SoundsLikeWords.Threshold(options.VocabularyStrength)).Text;
+            try
+            {
+                revised = options.AutoCorrections ? Personalization.Preview(revised, entries).Corrected : revised;
+            }
+            catch (Exception error) when (error is ArgumentException or RegexMatchTimeoutException)
+            {
+            }
+        }
+
         return new FormattedDictation(Layout(refined, options), Layout(revised, options), changes, corrections);
     }
 

@@ -225,13 +225,17 @@ public sealed class DictationSession : IAsyncDisposable
                 var token = _operation.Token;
                 _pump = Task.Run(() => PumpAsync(decoder, token), CancellationToken.None);
             }
+            // The start's own fault stands in for the pump's, so draining a capture that failed
+            // halfway cannot throw past the state change and leave the session in Starting.
             catch (OperationCanceledException)
             {
+                _pumpFailure = SessionFault.Cancelled;
                 await CleanRunAsync().ConfigureAwait(false);
                 SetState(DictationState.Ready, SessionFault.Cancelled);
             }
             catch (Exception)
             {
+                _pumpFailure = SessionFault.CaptureFailed;
                 await CleanRunAsync().ConfigureAwait(false);
                 SetState(DictationState.Faulted, SessionFault.CaptureFailed);
             }
@@ -425,6 +429,10 @@ public sealed class DictationSession : IAsyncDisposable
         await _operationGate.WaitAsync().ConfigureAwait(false);
         try
         {
+            // A start that took the gate between the cancel and this wait has its run ended too,
+            // so no microphone or pump outlives the model.
+            CancelOperation();
+            await CleanRunAsync().ConfigureAwait(false);
             await UnloadAsync().ConfigureAwait(false);
             SetState(DictationState.Disabled);
         }
@@ -689,13 +697,16 @@ public sealed class DictationSession : IAsyncDisposable
 
     private void Announce(DictationSnapshot snapshot)
     {
-        if (Changed is null)
+        // Read once, so a listener leaving on another thread cannot empty it between the check and
+        // the list.
+        var changed = Changed;
+        if (changed is null)
         {
             return;
         }
 
         // A listener that outlived a sign-out cannot take the session down with it.
-        foreach (var listener in Changed.GetInvocationList())
+        foreach (var listener in changed.GetInvocationList())
         {
             try
             {

@@ -62,7 +62,7 @@ public static partial class FillerWords
         text = Spaces().Replace(text, " ");
         text = SpaceBeforePunctuation().Replace(text, "$1");
         // Removing a sentence-opening filler can leave ", so" at the front; those leading marks
-        // are dropped.
+        // are dropped, but not the dot of ".5" or ".NET".
         text = LeadingPunctuation().Replace(text, "");
 
         return CapitalizeSentenceStarts(text.Trim());
@@ -119,6 +119,6 @@ public static partial class FillerWords
     [GeneratedRegex(@"[ \t]+([,.;:!?])")]
     private static partial Regex SpaceBeforePunctuation();
 
-    [GeneratedRegex(@"^[\s,.;:]+")]
+    [GeneratedRegex(@"^(?:[\s,;:]|\.(?![\p{L}\p{N}]))+")]
     private static partial Regex LeadingPunctuation();
 }

@@ -140,11 +140,12 @@ public static partial class NumberFormatting
                 continue;
             }
 
-            // spoken year: "nineteen eighty-four" -> "1984"
+            // spoken year: "nineteen eighty-four" -> "1984"; "at eleven thirty" is a clock time.
             if (!number.Value.Ordinal
                 && Year(tokens, i) is { Value: >= 1100 and <= 2099 } year
                 && year.End > number.Value.End
-                && !IsMeridiem(Word(tokens, year.End)))
+                && !IsMeridiem(Word(tokens, year.End))
+                && !(BeforeTime.Contains(before) && number.Value.Value <= 12 && year.Value % 100 < 60))
             {
                 output.Add(year.Value.ToString(CultureInfo.InvariantCulture) + Trail(tokens[year.End - 1]));
                 i = year.End;
@@ -245,7 +246,7 @@ public static partial class NumberFormatting
                 string formatted = number.Value.Ordinal
                     ? number.Value.Value.ToString(CultureInfo.InvariantCulture) + OrdinalSuffix(number.Value.Value)
                     : Format(number.Value, number.Value.Value >= 10_000);
-                output.Add(formatted + Trail(tokens[number.Value.End - 1]));
+                output.Add(Lead(tokens[i]) + formatted + Trail(tokens[number.Value.End - 1]));
                 i = number.Value.End;
             }
             else
@@ -322,9 +323,10 @@ public static partial class NumberFormatting
             // A sentence-final word ends the number ("There are zero.") — otherwise the next
             // sentence and the decimal point of a following number get swallowed.
             if (EndsClause(raw)) break;
-            // "one thousand and twenty" -> 1020 (but not "fifty and two")
-            if (IsWord(Word(tokens, i), "and") && current % 100 == 0 && current > 0
-                && Small.ContainsKey(Core(Word(tokens, i + 1))))
+            // "one thousand and twenty" -> 1020, "one hundred and twenty-four" -> 124 (but not
+            // "fifty and two"); after a thousand the hundreds are still zero.
+            if (IsWord(Word(tokens, i), "and") && current % 100 == 0 && (current > 0 || total > 0)
+                && Small.ContainsKey(Core(Word(tokens, i + 1)).Split('-')[0]))
             {
                 i++;
             }
@@ -403,6 +405,9 @@ public static partial class NumberFormatting
         return token[core.Length..];
     }
 
+    /// <summary>The opening bracket or quote that Core strips, put back before a converted value.</summary>
+    private static string Lead(string token) => token[..^token.TrimStart('(', '"', '“').Length];
+
     private static bool EndsClause(string token)
         => token.Length > 0 && token[^1] is ',' or '.' or ';' or ':' or '!' or '?';
 
@@ -428,8 +433,8 @@ public static partial class NumberFormatting
     private static bool IsDay(string word)
     {
         // "first" and "second" are excluded so "may first" stays unchanged; hyphenated ordinals
-        // are checked by their first part.
-        bool day = Ordinals.ContainsKey(word.Split('-')[0]) && word is not ("first" or "second")
+        // are checked by their last part.
+        bool day = Ordinals.ContainsKey(word.Split('-')[^1]) && word is not ("first" or "second")
             || DayDigits().IsMatch(word);
         return day;
     }

@@ -367,10 +367,11 @@ public static partial class SelfCorrection
     private static string DropClosingComma(string replacement)
     {
         int comma = replacement.IndexOf(',');
-        // This mirrors Phrase. Example: after "on Monday," the replacement "Tuesday, then lunch"
-        // becomes "Tuesday then lunch", and the comma that stays after the old clause takes its
-        // place.
-        return comma < 0 || Tokens(replacement[..comma]).Count > 4
+        int words = Tokens(replacement).Count(t => t.End <= comma);
+        // This mirrors Phrase, so the comma inside "2,500" is no closing comma. Example: after "on
+        // Monday," the replacement "Tuesday, then lunch" becomes "Tuesday then lunch", and the
+        // comma that stays after the old clause takes its place.
+        return comma < 0 || words is 0 or > 4
             ? replacement
             : replacement[..comma] + replacement[(comma + 1)..];
     }

@@ -185,10 +185,10 @@ public static partial class SoundsLikeWords
     /// </summary>
     private static string MatchCase(string written, string heard, string text, int index)
     {
-        var before = text[..index].TrimEnd();
-        // Only spaces are skipped when looking back, so a sentence end followed by spaces still
-        // counts as a beginning.
-        var beginning = index == 0 || (before.Length > 0 && before[^1] is '\n' or '.' or '!' or '?');
+        var before = text[..index].TrimEnd(' ');
+        // Only spaces are skipped when looking back, so a sentence end or a line break followed by
+        // spaces still counts as a beginning, and so do spaces that open the text.
+        var beginning = before.Length == 0 || before[^1] is '\n' or '.' or '!' or '?';
         return beginning && char.IsLower(written[0]) ? char.ToUpperInvariant(written[0]) + written[1..] : written;
     }
 

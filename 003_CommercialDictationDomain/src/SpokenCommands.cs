@@ -8,7 +8,8 @@ namespace CommercialDictation.Domain;
 /// "literally" before a phrase keeps the phrase's words as they were said.
 ///
 /// A command match takes the spaces before it and the punctuation and spaces after it
-/// along with the words. Written words are inserted exactly as saved.
+/// along with the words; a saved phrase keeps the punctuation after it. Written words are
+/// inserted exactly as saved.
 /// </summary>
 public static partial class SpokenCommands
 {
@@ -61,7 +62,7 @@ public static partial class SpokenCommands
 
             // The look-ahead also rejects a joiner, so a match cannot end right against protected
             // text.
-            text = Rule(@"(?<pre>[ \t]*)(?<![\p{L}\p{N}'])" + Words(spoken) + @"(?![\p{L}\p{N}'" + Joiner + @"])[,;:.!?]?[ \t]*")
+            text = Rule(@"(?<pre>[ \t]*)(?<![\p{L}\p{N}'])" + Words(spoken) + @"(?![\p{L}\p{N}'" + Joiner + @"])(?<mark>[,;:.!?]?)[ \t]*")
                 .Replace(text, m =>
                 {
                     if (isBreak)
@@ -77,7 +78,7 @@ public static partial class SpokenCommands
                     // it.
                     var after = end < text.Length && !char.IsWhiteSpace(text[end]) ? " " : "";
 
-                    return m.Groups["pre"].Value + Protect(written) + after;
+                    return m.Groups["pre"].Value + Protect(written) + m.Groups["mark"].Value + after;
                 });
         }
 

@@ -35,15 +35,14 @@ public static class SpokenPunctuation
             var pattern = new Regex(
                 // Punctuation and whitespace the recogniser put around the spoken phrase are
                 // absorbed into the mark, so it never ends up doubled.
-                @"[\s,;:.!?]*(?<![\p{L}\p{N}])" + Regex.Escape(phrase).Replace(@"\ ", @"\s+") + @"(?![\p{L}\p{N}])[,;:.!?]*\s*",
+                @"[\s,;:.!?]*(?<![\p{L}\p{N}])" + Regex.Escape(phrase).Replace(@"\ ", @"\s+") + @"(?![\p{L}\p{N}])[,;:.!?]*[ \t]*",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant,
                 TimeSpan.FromMilliseconds(250));
 
-            // The end check uses the text before this pass, so a mark ending the text gets no
-            // trailing space.
+            // The end check uses the text before this pass, so a mark ending the text or a line
+            // gets no trailing space, and the line break stays.
             result = pattern.Replace(result, m =>
-                // No trailing space when the mark ends the text.
-                m.Index + m.Length >= result.Length ? symbol : symbol + " ");
+                m.Index + m.Length >= result.Length || result[m.Index + m.Length] is '\r' or '\n' ? symbol : symbol + " ");
 
             if (capitalizesAfter)
                 result = CapitalizeAfter(result, symbol[0]);

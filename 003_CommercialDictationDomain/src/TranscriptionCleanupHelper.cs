@@ -32,7 +32,7 @@ public static partial class TranscriptionCleanupHelper
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex FillerWordRegex2();
 
-    [GeneratedRegex(@"\s*(\.\.\.|…)\s*")]
+    [GeneratedRegex(@"\s*(\.\.\.|…)")]
     private static partial Regex EllipsisRegex();
 
     [GeneratedRegex(@"[ \t]{2,}")]
@@ -41,6 +41,6 @@ public static partial class TranscriptionCleanupHelper
     [GeneratedRegex(@"[ \t]+([,.;:!?])")]
     private static partial Regex SpaceBeforePunctuationRegex();
 
-    [GeneratedRegex(@"^[\s,.;:]+")]
+    [GeneratedRegex(@"^(?:[\s,;:]|\.(?![\p{L}\p{N}]))+")]
     private static partial Regex LeadingPunctuationRegex2();
 }

@@ -38,8 +38,9 @@ public sealed class WordLines(Func<string, double> measure, double width, int li
             Reset();
             return [];
         }
-        // A shorter text — another reading, or a caller's reset — begins again.
-        if (_start >= words.Length) _start = 0;
+        // A shorter text — another reading, or a caller's reset — begins again, with no lines
+        // dropped.
+        if (_start >= words.Length) (_start, Dropped) = (0, 0);
         // At most the last MostWordsWrapped words are wrapped; what passes over the edge
         // stays dropped.
         _start = Math.Max(_start, words.Length - MostWordsWrapped);
