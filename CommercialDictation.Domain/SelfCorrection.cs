@@ -80,20 +80,20 @@ public static partial class SelfCorrection
         // A cue right after an opening parenthesis is left alone.
         if (left.EndsWith('(')) return null;
 
-        List<Token> left2 = Tokens(left);
-        if (left2.Count == 0) return null;
-        List<Token> sentence = LastSentence(left, left2);
+        List<Token> leftTokens = Tokens(left);
+        if (leftTokens.Count == 0) return null;
+        List<Token> sentence = LastSentence(left, leftTokens);
         if (sentence.Count == 0) return null;
-        List<Token> rest2 = Tokens(rest);
+        List<Token> restTokens = Tokens(rest);
         // The replacement must begin at the first non-punctuation character. If rest starts with a
         // symbol that is not part of a word, the token offsets would not line up with rest.
-        if (rest2.Count == 0 || rest2[0].Start != 0) return null;
+        if (restTokens.Count == 0 || restTokens[0].Start != 0) return null;
 
         // Rules about the cue itself come before anything that depends on a match: "there was no wait",
         // "no wait time" and "I'm so sorry, no" are ordinary speech.
         if (cue.Groups["nowait"].Success && !leftClosed && BeforeNoWait.Contains(sentence[^1].Lower))
             return null;
-        if (cue.Groups["nowait"].Success && AfterNoWait.Contains(rest2[0].Lower))
+        if (cue.Groups["nowait"].Success && AfterNoWait.Contains(restTokens[0].Lower))
             return null;
         if (cue.Value.StartsWith("sorry", StringComparison.OrdinalIgnoreCase)
             && BeforeSorry.Contains(sentence[^1].Lower))
@@ -114,7 +114,7 @@ public static partial class SelfCorrection
 
         // Only the first sentence after the cue is treated as the replacement. Later sentences
         // stay in the tail.
-        List<Token> first = FirstSentence(rest, rest2);
+        List<Token> first = FirstSentence(rest, restTokens);
         Edit? edit = Plan(sentence, first, rest, strength, make);
         if (edit is not { } chosen) return null;
 
@@ -142,11 +142,11 @@ public static partial class SelfCorrection
 
         // The words named as the replacement. A replacement phrase with a finite verb is a turn, unless the
         // failed words held one too.
-        string[] rPhrase = left.EndsWith(',') ? Phrase(rest, first) : afterwards;
+        string[] namedWords = left.EndsWith(',') ? Phrase(rest, first) : afterwards;
         // Skip(1) ignores the first word, because that word is what the plan matched against. A
         // finite verb later on, such as "no wait, it is late", starts a new statement unless the
         // discarded words also held a verb.
-        if (chosen.KeepFrom < 0 && rPhrase.Skip(1).Any(Finite.Contains)
+        if (chosen.KeepFrom < 0 && namedWords.Skip(1).Any(Finite.Contains)
             && !discarded.Any(Finite.Contains)) return null;
 
         if (strength == Strength.Weak
@@ -263,10 +263,9 @@ public static partial class SelfCorrection
         while (n < sentence.Count - 1
             && clause[^(n + 1)].Lower == sentence[^(n + 1)].Lower) n++;
         if (n != sentence.Count - 1) return null;
-        List<Token> key = clause;
         // The cut starts one word before the matched ending, so the clause's word in the
         // replacement's first position is replaced as well.
-        return new Edit(key[key.Count - sentence.Count].Start, -1, -1, fullEnd);
+        return new Edit(clause[clause.Count - sentence.Count].Start, -1, -1, fullEnd);
     }
 
     // Numerals, also with a currency sign, percent, ordinal or time suffix, and number words are numbers.

@@ -111,34 +111,34 @@ public static partial class SpokenCommands
     /// </summary>
     private static string Tidy(string text)
     {
-        var sentence = new System.Text.StringBuilder(TrailingSpaces().Replace(text, "\n"));
+        var output = new System.Text.StringBuilder(TrailingSpaces().Replace(text, "\n"));
 
-        for (var i = 0; i < sentence.Length; i++)
+        for (var i = 0; i < output.Length; i++)
         {
-            if (sentence[i] != '\n')
+            if (output[i] != '\n')
             {
                 continue;
             }
 
             var end = i + 1;
-            while (end < sentence.Length && sentence[end] == '\n')
+            while (end < output.Length && output[end] == '\n')
             {
                 end++;
             }
 
             // A bullet is stepped over only when a character follows it.
-            if (end + 2 < sentence.Length && sentence[end] == '•' && sentence[end + 1] == ' ')
+            if (end + 2 < output.Length && output[end] == '•' && output[end + 1] == ' ')
             {
                 end += 2;
             }
 
-            if (end < sentence.Length && char.IsLower(sentence[end]))
+            if (end < output.Length && char.IsLower(output[end]))
             {
-                sentence[end] = char.ToUpperInvariant(sentence[end]);
+                output[end] = char.ToUpperInvariant(output[end]);
             }
         }
 
         // Only spaces and tabs are trimmed. Line breaks at either end stay.
-        return sentence.ToString().Trim(' ', '\t');
+        return output.ToString().Trim(' ', '\t');
     }
 }
