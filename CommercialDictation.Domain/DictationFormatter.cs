@@ -19,12 +19,9 @@ public static class DictationFormatter
     {
         ArgumentNullException.ThrowIfNull(recognized);
         ArgumentNullException.ThrowIfNull(entries);
-        // With no preferences given, formatting runs with these fixed defaults, not with the
+        // With no preferences given, formatting runs with the Preferences defaults, not with the
         // user's saved settings.
-        options ??= new Preferences("Ctrl+Alt+Space", MouseTrigger.None, ButtonMode.Toggle, true, true, true,
-            false, false, false, false, IndicatorPosition.BottomCenter, VocabularyStrength.Balanced, true, false, 30,
-            true, true, false, 3, true, false, "", false, true, true, false, true, InsertMethod.AllAtOnce, true, true,
-            true, "Ctrl+Alt+Shift+Space");
+        options ??= new Preferences();
 
         // Only Word entries feed capitalization and near-miss matching; other entry kinds reach
         // the later steps through the full list.
