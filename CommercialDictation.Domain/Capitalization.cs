@@ -12,7 +12,7 @@ namespace CommercialDictation.Domain;
 /// </summary>
 public static partial class Capitalization
 {
-    private static readonly HashSet<string> Titles = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> Titles = new(StringComparer.OrdinalIgnoreCase)
     {
         "Mr", "Mrs", "Ms", "Dr", "Justice", "Judge", "Chief", "President", "Senator", "Governor",
         "Representative", "Congressman", "Congresswoman", "Secretary", "Professor", "Sir", "Lord",
@@ -23,7 +23,7 @@ public static partial class Capitalization
     };
 
     /// <summary>Words a sentence begins with; they must not pull the noun after them into a name.</summary>
-    private static readonly HashSet<string> Openers = new(System.StringComparer.Ordinal)
+    private static readonly HashSet<string> Openers = new(StringComparer.Ordinal)
     {
         "The", "A", "An", "This", "That", "These", "Those", "His", "Her", "Its", "Our", "Their",
         "My", "Your", "In", "On", "At", "During", "By", "With", "From", "And", "But", "Under",
@@ -244,13 +244,13 @@ public static partial class Capitalization
         {
             // The search restarts one character after each hit, so overlapping occurrences are all
             // marked. Matching is ordinal, so "Acme Holdings" does not protect "acme holdings".
-            for (int at = lowered.IndexOf(term, System.StringComparison.Ordinal);
+            for (int at = lowered.IndexOf(term, StringComparison.Ordinal);
                  at >= 0;
-                 at = lowered.IndexOf(term, at + 1, System.StringComparison.Ordinal))
+                 at = lowered.IndexOf(term, at + 1, StringComparison.Ordinal))
             {
                 // Marks must index into the Latin-adjusted text, not the input. Every later
                 // position, including the StringBuilder edits, is taken from that same string.
-                System.Array.Fill(keep, true, at, term.Length);
+                Array.Fill(keep, true, at, term.Length);
             }
         }
 
@@ -259,7 +259,7 @@ public static partial class Capitalization
         {
             // This marks the whole span of a title. MayLower only looks at the mark on each word's
             // first character.
-            System.Array.Fill(keep, true, official.Index, official.Length);
+            Array.Fill(keep, true, official.Index, official.Length);
         }
 
         // Tokens are found once in the unedited string. Each fix below replaces a single character
@@ -414,9 +414,9 @@ public static partial class Capitalization
         {
             // "Court" as the second of two capitals does not need to be an everyday word, so
             // "District Court" can still be lowered when "District" is everyday.
-            bool foreignTerm = capitals == 2 && i == last && BaseForm(tokens[i].Value) == "Court";
+            bool endsInCourt = capitals == 2 && i == last && BaseForm(tokens[i].Value) == "Court";
             // One protected word or one word outside the lists keeps the whole run capitalized.
-            if (keep[tokens[i].Index] || (!foreignTerm && !IsEveryday(tokens[i].Value)))
+            if (keep[tokens[i].Index] || (!endsInCourt && !IsEveryday(tokens[i].Value)))
             {
                 return false;
             }
@@ -460,7 +460,7 @@ public static partial class Capitalization
     /// both listed. Empty parts from doubled or trailing hyphens are ignored. Lookup ignores case.
     /// </summary>
     private static bool IsEveryday(string word)
-        => BaseForm(word).Split('-', System.StringSplitOptions.RemoveEmptyEntries).All(Everyday.Contains);
+        => BaseForm(word).Split('-', StringSplitOptions.RemoveEmptyEntries).All(Everyday.Contains);
 
     /// <summary>The word before any possessive, so "Plaintiff's" is "Plaintiff".</summary>
     private static string BaseForm(string word)
@@ -501,13 +501,13 @@ public static partial class Capitalization
         // stays in range.
         static string WithS(string word) => word.EndsWith('y') && !"aeiou".Contains(word[^2])
             ? word[..^1] + "ies"
-            : word.EndsWith('s') || word.EndsWith('x') || word.EndsWith("ch", System.StringComparison.Ordinal)
-              || word.EndsWith("sh", System.StringComparison.Ordinal)
+            : word.EndsWith('s') || word.EndsWith('x') || word.EndsWith("ch", StringComparison.Ordinal)
+              || word.EndsWith("sh", StringComparison.Ordinal)
                 ? word + "es"
                 : word + "s";
 
         // The set ignores case, so "Breach", "BREACH" and "breach" all match.
-        var words = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var words = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string line in Plain)
         {
             foreach (string w in SplitWords(line))
@@ -536,7 +536,7 @@ public static partial class Capitalization
                     : w.EndsWith('e') ? w + "d" : w + "ed");
                 // A final "e" is dropped before "ing" unless the word ends in "ee": "file" becomes
                 // "filing", "agree" becomes "agreeing".
-                words.Add(w.EndsWith('e') && !w.EndsWith("ee", System.StringComparison.Ordinal)
+                words.Add(w.EndsWith('e') && !w.EndsWith("ee", StringComparison.Ordinal)
                     ? w[..^1] + "ing" : w + "ing");
             }
         }
@@ -550,7 +550,7 @@ public static partial class Capitalization
     private static readonly HashSet<string> Everyday = BuildEveryday();
 
     internal static string[] SplitWords(string line)
-        => line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        => line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>
     /// The "Twenty-" alternative accepts any capitalized word after the hyphen. A trailing \b keeps

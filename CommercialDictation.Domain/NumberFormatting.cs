@@ -434,9 +434,8 @@ public static partial class NumberFormatting
     {
         // "first" and "second" are excluded so "may first" stays unchanged; hyphenated ordinals
         // are checked by their last part.
-        bool day = Ordinals.ContainsKey(word.Split('-')[^1]) && word is not ("first" or "second")
+        return Ordinals.ContainsKey(word.Split('-')[^1]) && word is not ("first" or "second")
             || DayDigits().IsMatch(word);
-        return day;
     }
 
     private static bool IsMeridiem(string token) => MeridiemPattern().IsMatch(token);
