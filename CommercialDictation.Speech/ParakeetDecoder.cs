@@ -35,7 +35,7 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
     private readonly nint _biasedHandle;
     private readonly string _hotwords;
     private readonly IReadOnlyList<string> _terms;
-    private readonly IProgress<Domain.RecognitionUpdate>? _updates;
+    private readonly IProgress<RecognitionUpdate>? _updates;
     private readonly UtteranceSegmenter _segmenter;
     private const double LeastSpeechSeconds = 0.3;
     private const float NearSilence = 0.01f; // a piece is loud if, anywhere, 20 ms averages at least this
@@ -47,10 +47,6 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
     private const int LiveSlowBackOff = 3;
     private const int LiveKeepSamples = 48000;
     private const int LiveQuietSearch = 16000;
-    /// <summary>
-    /// 54: Preview text of pieces already cut but not yet finally decoded, keyed by piece number so
-    /// they show in order.
-    /// </summary>
     private const int LiveMostPiecesWaiting = 1; // with more queued, the backlog is already the fastest preview — don't add to it
     private readonly Task? _liveWorker;
     private readonly bool _live;
@@ -63,6 +59,10 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
     private long _piecesDone;
     private string _liveKept = "";
     private string _liveNow = "";
+    /// <summary>
+    /// Preview text of pieces already cut but not yet finally decoded, keyed by piece number so
+    /// they show in order.
+    /// </summary>
     private readonly SortedDictionary<long, string> _heardPieces = new();
     /// <summary>
     /// Sample offsets inside the current piece where earlier preview steps already stopped.
@@ -72,7 +72,7 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
     private float[]? _previousPiece;
 
     public ParakeetDecoder(ParakeetRuntime runtime, OfflineRecognizer greedy, OfflineRecognizer biased,
-        nint biasedHandle, string hotwords, IReadOnlyList<string> terms, IVoiceDetector detector, IProgress<Domain.RecognitionUpdate>? updates, Segmentation segmentation,
+        nint biasedHandle, string hotwords, IReadOnlyList<string> terms, IVoiceDetector detector, IProgress<RecognitionUpdate>? updates, Segmentation segmentation,
         bool repairBreaks, double paragraphPauseSeconds, bool live = false)
     {
         // Live preview needs somewhere to report to, so it stays off without updates.
@@ -98,8 +98,6 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
         cancellationToken.ThrowIfCancellationRequested();
         if (_finished)
             throw new InvalidOperationException("The utterance is already finished.");
-        // 113: Until real speech has been heard once, a short quiet piece is still decoded if
-        // anything in it is loud; after that, short pieces are skipped.
         if (_worker.IsFaulted)
             return _worker; // surfaces the decoder error instead of silently discarding it
         // Segmentation runs synchronously on the caller's thread.
@@ -128,6 +126,8 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
     private void Enqueue(float[] segment)
     {
         var piece = ++_piecesQueued;
+        // Until real speech has been heard once, a short quiet piece is still decoded if
+        // anything in it is loud; after that, short pieces are skipped.
         var heard = _segmenter.SpeechInLastPiece >= LeastSpeechSeconds ? PieceHeard.Speech
             : _speechHeard ? PieceHeard.Nothing
             : Loudest(segment) < NearSilence ? PieceHeard.Nothing
@@ -232,8 +232,8 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
         if (!decoded && job.EndsPiece == 0)
             return;
 
-        var base_ = job.EndsPiece != 0 ? _keptWords.LastOrDefault(k => k.KeepIndex <= job.From).Kept ?? "" : _liveKept;
-        var now = decoded ? JoinLive(base_, text) : base_;
+        var kept = job.EndsPiece != 0 ? _keptWords.LastOrDefault(k => k.KeepIndex <= job.From).Kept ?? "" : _liveKept;
+        var now = decoded ? JoinLive(kept, text) : kept;
         string preview;
         lock (_texts)
         {
@@ -256,7 +256,7 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
             if (job.EndsPiece != 0 && preview.Length < _lastPreviewLength) return;
             _lastPreviewLength = preview.Length;
         }
-        _updates?.Report(new Domain.RecognitionUpdate(preview, false));
+        _updates?.Report(new RecognitionUpdate(preview, false));
     }
 
     private string LivePreview()
@@ -290,7 +290,7 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
                 if (text.Length == 0 || heard == PieceHeard.Doubtful && ParakeetRuntime.IsOnlySounds(text)) continue;
                 var longPause = _paragraphPause > 0 && pauseBefore >= _paragraphPause;
                 bool? broken = null;
-                var cleaned = false;
+                var lowercaseStart = false;
                 var paragraphAllowed = true;
                 string breakCheckText;
                 lock (_texts) breakCheckText = _texts.Count > 0 ? _texts[^1] : "";
@@ -298,7 +298,7 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
                 // previous audio together with this piece.
                 if (_repairBreaks && _previousPiece != null && breakCheckText.EndsWith('.'))
                 {
-                    (broken, cleaned, paragraphAllowed) = _runtime.CheckBreak(_greedy, _previousPiece, samples, text);
+                    (broken, lowercaseStart, paragraphAllowed) = _runtime.CheckBreak(_greedy, _previousPiece, samples, text);
                 }
                 if (_previousPiece != null) Array.Clear(_previousPiece);
                 // Only the last 48000 samples are kept for the next break check.
@@ -308,11 +308,11 @@ internal sealed class ParakeetDecoder : ISpeechDecoder, IAsyncDisposable
                 lock (_texts)
                 {
                     _texts.Add(text);
-                    _boundaries.Add(new Boundary(longPause && paragraphAllowed, broken, cleaned));
+                    _boundaries.Add(new Boundary(longPause && paragraphAllowed, broken, lowercaseStart));
                     _heardPieces.Remove(piece);
                     preview = _live ? LivePreview() : Join();
                 }
-                _updates?.Report(new Domain.RecognitionUpdate(preview, false));
+                _updates?.Report(new RecognitionUpdate(preview, false));
             }
             finally
             {

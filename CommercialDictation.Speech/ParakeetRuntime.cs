@@ -171,7 +171,7 @@ public sealed partial class ParakeetRuntime(SpeechModel model, string voiceActiv
     /// word of the next text comes back in lower case and no sentence break opens inside
     /// the decoded run.
     /// </summary>
-    internal (bool Break, bool Position, bool Sentence) CheckBreak(
+    internal (bool Break, bool LowercaseStart, bool SentenceInside) CheckBreak(
         OfflineRecognizer greedy, float[] before, float[] after, string nextText)
     {
         // Keep the audio nearest the cut and pay for only what the framing needs.
@@ -186,9 +186,9 @@ public sealed partial class ParakeetRuntime(SpeechModel model, string voiceActiv
         var first = new string(nextText.TrimStart().TakeWhile(char.IsLetter).ToArray());
         var position = first.Length > 0 ? decoded.IndexOf(first, StringComparison.OrdinalIgnoreCase) : -1;
         // A first word found in lower case means the decoder carried the sentence across the gap.
-        var sentenceStart = position >= 0 && char.IsLower(decoded[position]);
+        var lowercaseStart = position >= 0 && char.IsLower(decoded[position]);
         var sentenceInside = SentenceBreakInside().IsMatch(decoded);
-        return (!sentenceInside && sentenceStart, sentenceStart, sentenceInside);
+        return (!sentenceInside && lowercaseStart, lowercaseStart, sentenceInside);
     }
 
     // A sentence break followed by more speech anywhere in the decoded run, not only
