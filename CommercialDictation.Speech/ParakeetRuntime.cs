@@ -243,7 +243,7 @@ public sealed partial class ParakeetRuntime(SpeechModel model, string voiceActiv
         // over the identical audio can be stuck for exactly the same reason. What has
         // been observed clearing it is more audio after the end, and a different
         // search once that is not enough - so that is what is tried, in order.
-        var padded = new float[samples.Length + 8_000];
+        var padded = new float[samples.Length + 2 * RetryPadding];
         // The audio sits at offset 4000, which leaves 4000 zero samples before it and 4000 after
         // it.
         Array.Copy(samples, 0, padded, RetryPadding, samples.Length);

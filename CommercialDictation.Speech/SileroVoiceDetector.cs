@@ -14,7 +14,7 @@ internal sealed class SileroVoiceDetector : IVoiceDetector, IDisposable
         config.SileroVad.Threshold = 0.5f;
         config.SileroVad.MinSilenceDuration = 0.25f;
         config.SileroVad.MinSpeechDuration = 0.1f;
-        config.SileroVad.WindowSize = 512;
+        config.SileroVad.WindowSize = UtteranceSegmenter.WindowSize;
         config.SileroVad.MaxSpeechDuration = 30.0f;
         config.SampleRate = 16000;
         config.NumThreads = 1;

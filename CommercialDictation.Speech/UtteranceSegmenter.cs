@@ -184,7 +184,7 @@ namespace CommercialDictation.Speech
                 _chunk.AsSpan(0, _chunkLength).CopyTo(grown);
                 // The old buffer is wiped before being dropped so speech does not stay in released
                 // memory.
-                Array.Clear(_chunk); // do not leave speech behind in freed memory
+                Array.Clear(_chunk);
                 _chunk = grown;
             }
             samples.CopyTo(_chunk.AsSpan(_chunkLength));
