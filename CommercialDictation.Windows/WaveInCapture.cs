@@ -68,16 +68,16 @@ public sealed class WaveInCapture : IAudioCapture, IAsyncDisposable
     /// </summary>
     public string Normalize(string deviceId)
     {
-        var separator = deviceId.Split(':', 3);
-        if (separator.Length != 3 || separator[0] != "wavein" ||
-            !uint.TryParse(separator[1], out var index) || index >= waveInGetNumDevs())
+        var parts = deviceId.Split(':', 3);
+        if (parts.Length != 3 || parts[0] != "wavein" ||
+            !uint.TryParse(parts[1], out var index) || index >= waveInGetNumDevs())
         {
             return deviceId;
         }
 
         var capabilities = new WaveInCaps();
         if (waveInGetDevCapsW(index, ref capabilities, (uint)Marshal.SizeOf<WaveInCaps>()) != 0 ||
-            capabilities.Name != separator[2])
+            capabilities.Name != parts[2])
         {
             return deviceId;
         }
@@ -404,13 +404,13 @@ public sealed class WaveInCapture : IAudioCapture, IAsyncDisposable
             throw new ArgumentException("The selected microphone is no longer available.");
         }
 
-        var separator = deviceId.Split(':', 3);
-        if (separator.Length == 3 && separator[0] == "wavein" &&
-            uint.TryParse(separator[1], out var legacyIndex) && legacyIndex < waveInGetNumDevs())
+        var parts = deviceId.Split(':', 3);
+        if (parts.Length == 3 && parts[0] == "wavein" &&
+            uint.TryParse(parts[1], out var legacyIndex) && legacyIndex < waveInGetNumDevs())
         {
             var capabilities = new WaveInCaps();
             if (waveInGetDevCapsW(legacyIndex, ref capabilities, (uint)Marshal.SizeOf<WaveInCaps>()) == 0 &&
-                capabilities.Name == separator[2])
+                capabilities.Name == parts[2])
             {
                 return legacyIndex;
             }

@@ -73,8 +73,8 @@ public static class WindowChrome
 
         // The window's own background, not the desktop's: the title bar is
         // part of this window and must not be a different shade from it.
-        var surface = Brush("Surface");
-        var ink = Brush("Ink");
+        var surface = ResourceColor("Surface");
+        var ink = ResourceColor("Ink");
         // Rec. 601 luma: white (255,255,255) gives 255 and light mode, black gives 0 and dark
         // mode.
         var dark = (surface.R * 0.299 + surface.G * 0.587 + surface.B * 0.114) < 128 ? 1 : 0;
@@ -121,11 +121,11 @@ public static class WindowChrome
         }
     }
 
-    private static System.Windows.Media.Color Brush(string key) =>
+    private static Color ResourceColor(string key) =>
         Application.Current.Resources[key] is SolidColorBrush brush
             ? brush.Color
-            : System.Windows.Media.Colors.White;
+            : Colors.White;
 
     /// <summary>COLORREF is 0x00BBGGRR.</summary>
-    private static int ColorRef(System.Windows.Media.Color color) => color.R | (color.G << 8) | (color.B << 16);
+    private static int ColorRef(Color color) => color.R | (color.G << 8) | (color.B << 16);
 }
