@@ -99,7 +99,7 @@ public partial class App : Application
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
         }
-        var profilePath = System.IO.Path.Combine(
+        var profilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "CommercialDictation.Product",
             "profile.dat");
@@ -117,7 +117,7 @@ public partial class App : Application
         // Watch for a second launch on a thread of our own, then hand the actual work to the
         // user interface thread.
         ThreadPool.RegisterWaitForSingleObject(
-            _showRequests!,
+            _showRequests,
             (_, _) => Dispatcher.BeginInvoke(window.ShowFromLaunch),
             null,
             Timeout.Infinite,

@@ -43,7 +43,7 @@ public static class AppUpdates
     /// Checks for a newer version and downloads it. The message describes what happened for the menu.
     /// </summary>
     /// <param name="progress">Download progress, 0 to 100.</param>
-    public static async Task<(string Message, bool Ready)> CheckAndDownloadAsync(System.Action<int>? progress = null)
+    public static async Task<(string Message, bool Ready)> CheckAndDownloadAsync(Action<int>? progress = null)
     {
         if (!Configured)
         {

@@ -81,7 +81,7 @@ public partial class WelcomeWindow : Window
 
         var items = new List<string>
         {
-            $"Unlimited dictation, processed privately on this computer",
+            "Unlimited dictation, processed privately on this computer",
             "Regular updates, accuracy improvements and new speech models",
             "Ongoing maintenance so it keeps working with new versions of Windows",
             "Email support",
@@ -192,7 +192,7 @@ public partial class WelcomeWindow : Window
         new LegalDocumentWindow(title, file) { Owner = this }.ShowDialog();
     }
 
-    private async void MicrophoneChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private async void MicrophoneChanged(object sender, SelectionChangedEventArgs e)
     {
         if (MicrophoneChoice.SelectedItem is not AudioDevice device)
         {
