@@ -108,17 +108,17 @@ public static partial class FillerWords
     // A filler at the start of the text or after whitespace, an opening bracket or a quote,
     // together with any commas, full stops or ellipses right after it.
     [GeneratedRegex($@"(?<lead>^|(?<=[\s(""“])){Word}[,.…]*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex Standalone();
+    internal static partial Regex Standalone();
 
     [GeneratedRegex(@"\s*(\.\.\.|…)\s*")]
     private static partial Regex Ellipsis();
 
     [GeneratedRegex(@"[ \t]{2,}")]
-    private static partial Regex Spaces();
+    internal static partial Regex Spaces();
 
     [GeneratedRegex(@"[ \t]+([,.;:!?])")]
-    private static partial Regex SpaceBeforePunctuation();
+    internal static partial Regex SpaceBeforePunctuation();
 
     [GeneratedRegex(@"^(?:[\s,;:]|\.(?![\p{L}\p{N}]))+")]
-    private static partial Regex LeadingPunctuation();
+    internal static partial Regex LeadingPunctuation();
 }
